@@ -1236,7 +1236,7 @@ namespace plugins
         private string BuscaNfCancelar(string cnpj, string numRps, string seRps)
         {
             string strnroNota = "";
-            string[] lines = System.IO.File.ReadAllLines(@"C:\inetpub\Services\IntegradorNFSe\bin\lotes\" + cnpj + "." + numRps + "." + seRps);
+            string[] lines = System.IO.File.ReadAllLines(@"lotes\" + cnpj + "." + numRps + "." + seRps);
 
             for (int i = 0; i < lines.Length; ++i)
             {

@@ -24,17 +24,20 @@ namespace prefeitura
         private const string NFSE = "http://www.abrasf.org.br/nfse.xsd";
         private static readonly XNamespace SOAP = "http://schemas.xmlsoap.org/soap/envelope/";
         public readonly List<Nota> Notas = new List<Nota>();
+        public bool Imprime;
         private readonly HttpListener ouvinte = new HttpListener();
+        private readonly long primeiraNota;
         private long protocolo = 100000000;
 
-        public ServicoNfse(int porta)
+        public ServicoNfse(int porta, long primeiraNota = 1)
         {
+            this.primeiraNota = primeiraNota;
             ouvinte.Prefixes.Add("http://localhost:" + porta + "/");
         }
 
         public static void Main(string[] args)
         {
-            new ServicoNfse(int.Parse(args[0])).Inicia();
+            new ServicoNfse(int.Parse(args[0])) { Imprime = true }.Inicia();
             Console.WriteLine("Servico NFS-e em http://localhost:" + args[0] + "/");
             Thread.Sleep(Timeout.Infinite);
         }
@@ -73,7 +76,8 @@ namespace prefeitura
                     string operacao = pedido.LocalName.Replace("Request", "");
                     XmlDocument dados = new XmlDocument();
                     dados.LoadXml(pedido.SelectSingleNode("nfseDadosMsg").InnerText);
-                    Console.WriteLine(operacao + "\n" + dados.OuterXml);
+                    if (Imprime)
+                        Console.WriteLine(operacao + "\n" + dados.OuterXml);
 
                     string saida = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + Responde(operacao, dados);
                     corpo = new XElement(XName.Get(operacao + "Response", "http://nfse.abrasf.org.br"), new XElement("outputXML", saida));
@@ -161,7 +165,7 @@ namespace prefeitura
 
         private Nota Emite(Nota nova)
         {
-            nova.Numero = Notas.Count + 1;
+            nova.Numero = primeiraNota + Notas.Count;
             nova.DataEmissao = DateTime.Now;
             using (SHA1 sha = SHA1.Create())
                 nova.CodigoVerificacao = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(nova.Cnpj + "|" + nova.Numero + "|" + nova.DataEmissao.ToString("s")))).Replace("-", "").Substring(0, 9);

@@ -30,6 +30,7 @@ namespace tests
                 string resposta = a.Executa(operacao, exemplo);
 
                 Assert.Contains("<NumeroLote>7</NumeroLote><DataRecebimento>2026-12-14T10:00:00</DataRecebimento><Protocolo>100000001</Protocolo>", resposta);
+                Assert.Contains("<Prestador><CpfCnpj><Cnpj>" + Ambiente.CNPJ + "</Cnpj></CpfCnpj>", a.Servico.Notas[0].Declaracao);
                 foreach (string registro in new[] { "100000001", rps + ".A", "7" })
                 {
                     string[] linhas = a.Registro(registro);

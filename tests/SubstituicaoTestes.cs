@@ -1,0 +1,51 @@
+using Xunit;
+
+namespace tests
+{
+    public class SubstituicaoTestes
+    {
+        [Fact]
+        public void Substituicao_emite_a_nova_nota_e_registra_a_substituida()
+        {
+            using (Ambiente a = new Ambiente("<opsubstituirnf>sim</opsubstituirnf>"))
+            {
+                a.Executa("EnviarLoteRpsSincrono", "lote_sincrono.xml");
+                string resposta = a.Executa("EnviarLoteRps", "substitui.xml");
+
+                Assert.Contains("<NumeroLote>8</NumeroLote>", resposta);
+                Assert.True(a.Servico.Notas[0].Cancelada);
+                string consulta = a.Executa("ConsultarNfseRps", "consulta_rps.xml", "<Numero>1</Numero>", "<Numero>3</Numero>");
+                Assert.Contains("<InfNfse><Numero>8</Numero><CodigoVerificacao>" + a.Servico.Notas[1].CodigoVerificacao + "</CodigoVerificacao>", consulta);
+                Assert.Contains("<NfseSubstituida>7</NfseSubstituida>", consulta);
+            }
+        }
+
+        [Fact]
+        public void Sem_opsubstituirnf_sim_nada_e_enviado()
+        {
+            using (Ambiente a = new Ambiente("<opsubstituirnf>nao</opsubstituirnf>"))
+            {
+                a.Executa("EnviarLoteRpsSincrono", "lote_sincrono.xml");
+                string resposta = a.Executa("EnviarLoteRps", "substitui.xml");
+
+                Assert.Equal("", resposta);
+                Assert.Single(a.Servico.Notas);
+                Assert.False(a.Servico.Notas[0].Cancelada);
+            }
+        }
+
+        [Fact]
+        public void Substituir_nota_cancelada_responde_a_lista_de_mensagens()
+        {
+            using (Ambiente a = new Ambiente("<opsubstituirnf>sim</opsubstituirnf>"))
+            {
+                a.Executa("EnviarLoteRpsSincrono", "lote_sincrono.xml");
+                a.Executa("CancelarNfse", "cancela.xml", "<Numero>1</Numero>", "<Numero>7</Numero>");
+                string resposta = a.Executa("EnviarLoteRps", "substitui.xml");
+
+                Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E78</Codigo>", resposta);
+                Assert.Single(a.Servico.Notas);
+            }
+        }
+    }
+}

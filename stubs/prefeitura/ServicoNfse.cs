@@ -114,7 +114,7 @@ namespace prefeitura
             {
                 Nota nova = Le(declaracao);
                 if (Repetida(nova))
-                    return Erro("EnviarLoteRpsSincronoResposta", "E10", "RPS " + nova.Rps + " serie " + nova.Serie + " ja informado.", "Envie um RPS com outro numero.");
+                    return RpsRepetido("EnviarLoteRpsSincronoResposta", nova);
                 novas.Add(nova);
             }
 
@@ -142,7 +142,7 @@ namespace prefeitura
                 return Erro("SubstituirNfseResposta", "E78", "NFS-e a substituir nao encontrada ou ja cancelada.", "Informe o numero de uma NFS-e emitida e nao cancelada.");
             Nota nova = Le((XmlElement)dados.GetElementsByTagName("InfDeclaracaoPrestacaoServico", NFSE)[0]);
             if (Repetida(nova))
-                return Erro("SubstituirNfseResposta", "E10", "RPS " + nova.Rps + " serie " + nova.Serie + " ja informado.", "Envie um RPS com outro numero.");
+                return RpsRepetido("SubstituirNfseResposta", nova);
 
             substituida.Cancelada = true;
             return "<SubstituirNfseResposta xmlns=\"" + NFSE + "\"><RetSubstituicao><NfseSubstituida>" + CompNfse(substituida) + "</NfseSubstituida><NfseSubstituidora>" + CompNfse(Emite(nova)) + "</NfseSubstituidora></RetSubstituicao></SubstituirNfseResposta>";
@@ -184,6 +184,11 @@ namespace prefeitura
         private static string CompNfse(Nota nota)
         {
             return "<CompNfse><Nfse versao=\"2.01\"><InfNfse><Numero>" + nota.Numero + "</Numero><CodigoVerificacao>" + nota.CodigoVerificacao + "</CodigoVerificacao><DataEmissao>" + nota.DataEmissao.ToString("s") + "</DataEmissao><DeclaracaoPrestacaoServico>" + nota.Declaracao + "</DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
+        }
+
+        private static string RpsRepetido(string raiz, Nota nova)
+        {
+            return Erro(raiz, "E10", "RPS " + nova.Rps + " serie " + nova.Serie + " ja informado.", "Envie um RPS com outro numero.");
         }
 
         private static string Erro(string raiz, string codigo, string mensagem, string correcao)

@@ -162,7 +162,7 @@ namespace plugins
                             // codigo de verificação
                             file.WriteLine(codRetorno[1].InnerText);
                             // chave
-                            file.WriteLine(idNota[0].FirstChild.InnerText);
+                            file.WriteLine(long.Parse(idNota[0].FirstChild.InnerText) - (Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item) ? 0 : giFormatacaoNumero));
                             // xml da prefeitura
                             file.WriteLine(gsXmlPrefeitura);
                             file.Close();
@@ -185,7 +185,7 @@ namespace plugins
                             // codigo de verificação
                             file.WriteLine(codRetorno[1].InnerText);
                             // chave
-                            file.WriteLine(idNota[0].FirstChild.InnerText);
+                            file.WriteLine(long.Parse(idNota[0].FirstChild.InnerText) - (Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item) ? 0 : giFormatacaoNumero));
                             // xml da prefeitura
                             file.WriteLine(gsXmlPrefeitura);
                             file.Close();
@@ -230,6 +230,7 @@ namespace plugins
                 else
                 {
 				  Log.WriteLine("OPERAÇÃO DE SUBSTITUIÇÃO COM PARAMETRO NO CONFIGURADOR INVÁLIDO. CASO USE A OPERAÇÃO, COLOCAR VALOR: sim ");
+				  resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>Operação de substituição com parâmetro opsubstituirnf inválido no configurador</Mensagem><Correcao>Caso use a operação, colocar valor: sim</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
 				}
 			}
 			else {
@@ -551,7 +552,7 @@ namespace plugins
                 {
                     XmlNodeList lErros = doc.GetElementsByTagName("MensagemRetorno", "*");
 
-                    Log.WriteLine("Lista erros : " + lErros.Count + "|" + lErros[0].InnerText);
+                    Log.WriteLine("Lista erros : " + lErros.Count + "|" + (lErros.Count > 0 ? lErros[0].InnerText : ""));
                     if (lErros != null && lErros.Count > 0)
                     {
                         for (int i = 0; i < lErros.Count; i++)
@@ -575,8 +576,9 @@ namespace plugins
                     resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + sErrosDoLote + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.WriteLine("ERRO: " + ex.ToString());
                 resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>Erro de execção na respota do envio do lote</Mensagem><Correcao>Verificar o log para identificação do retorno da prefeitura</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
             }
         }
@@ -604,7 +606,7 @@ namespace plugins
             // xml da prefeitura
             string xmlP = file.ReadLine();
             try
-            {gsXmlPrefeitura = file.ReadToEnd();
+            {gsXmlPrefeitura = (xmlP.StartsWith("<") ? xmlP + Environment.NewLine : "") + file.ReadToEnd();
                 gsNumeroNota = nNFS;
             }
             catch { }
@@ -628,7 +630,7 @@ namespace plugins
         {
             Log.WriteLine("plugin_cidades_rtc BeltaroConsultarNfseRps " + VERSAO);
 
-            string arq = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
+            string arq = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero).ToString() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
             System.IO.StreamReader file = new System.IO.StreamReader(@"lotes\" + arq);
             // numero do rps
             string nRPS = file.ReadLine();
@@ -648,7 +650,7 @@ namespace plugins
             string xmlP = file.ReadLine();
             try
             {
-                gsXmlPrefeitura = file.ReadToEnd();
+                gsXmlPrefeitura = (xmlP.StartsWith("<") ? xmlP + Environment.NewLine : "") + file.ReadToEnd();
                 gsNumeroNota = nNFS;
             }
             catch { }
@@ -685,7 +687,7 @@ namespace plugins
             string xmlP = file.ReadLine();
             try
             {
-                gsXmlPrefeitura = file.ReadToEnd();
+                gsXmlPrefeitura = (xmlP.StartsWith("<") ? xmlP + Environment.NewLine : "") + file.ReadToEnd();
                 gsNumeroNota = nNFS;
             }
             catch { }
@@ -814,11 +816,11 @@ namespace plugins
 
             for (int i = 0; i < orig.LoteRps.QuantidadeRps; ++i)
             {    
-                dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = BuscaNfCancelar(orig.LoteRps.CpfCnpj.Item, orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Numero, orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie);
+                dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = (long.Parse(BuscaNfCancelar(orig.LoteRps.CpfCnpj.Item, long.Parse(orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Numero).ToString(), orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie)) + (Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(orig.LoteRps.CpfCnpj.Item) ? 0 : giFormatacaoNumero)).ToString();
 
                 nfsetipos.tcInfRps orig_rps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
                 nfsetipos.tcInfDeclaracaoPrestacaoServico orig_dps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = orig_rps.IdentificacaoRps.Numero;
+                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = (long.Parse(orig_rps.IdentificacaoRps.Numero) + giFormatacaoNumero).ToString();
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = orig_rps.IdentificacaoRps.Serie;
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = orig_rps.IdentificacaoRps.Tipo;
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = orig_rps.DataEmissao;

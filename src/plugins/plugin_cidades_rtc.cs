@@ -128,10 +128,10 @@ namespace plugins
                         if (nNotas != null && nNotas.Count > 0)
                         {
                             Log.WriteLine("Nota efetivada");
-                            XmlNodeList codRetorno = doc.GetElementsByTagName("CodigoVerificacao", "*"); ;
+                            XmlNodeList codRetorno = doc.GetElementsByTagName("CodigoVerificacao", "*");
                             XmlNodeList nroNfs = doc.GetElementsByTagName("Numero", "*");
                             XmlNodeList idNota = doc.GetElementsByTagName("InfNfse", "*");
-                            XmlNodeList dtNota = doc.GetElementsByTagName("DataEmissao", "*"); ;
+                            XmlNodeList dtNota = doc.GetElementsByTagName("DataEmissao", "*");
 
                             if (!System.IO.Directory.Exists("lotes"))
                                 System.IO.Directory.CreateDirectory("lotes");
@@ -284,7 +284,7 @@ namespace plugins
                     if (nNotas != null && nNotas.Count > 0)
                     {
                         Log.WriteLine("Nota efetivada");
-                        XmlNodeList codRetorno = doc.GetElementsByTagName("CodigoVerificacao", "*"); ;
+                        XmlNodeList codRetorno = doc.GetElementsByTagName("CodigoVerificacao", "*");
                         XmlNodeList nroNfs = doc.GetElementsByTagName("Numero", "*");
 
                         if (!System.IO.Directory.Exists("lotes"))
@@ -417,7 +417,6 @@ namespace plugins
             stream.Read(buffer, 0, (int)stream.Length);
 
             string msg = Encoding.UTF8.GetString(buffer).Replace("EnviarLoteRpsEnvio", "EnviarLoteRpsSincronoEnvio");
-            msg = msg.Replace("EnviarLoteRpsEnvio", "EnviarLoteRpsSincronoEnvio");
             Log.WriteLine("ENVIO convertido\r\n" + msg);
 
             XmlDocument xml = new XmlDocument();
@@ -469,7 +468,7 @@ namespace plugins
 
                 if (nNotas != null && nNotas.Count > 0)
                 {
-                    XmlNodeList codRetorno = doc.GetElementsByTagName("CodigoVerificacao", "*"); ;
+                    XmlNodeList codRetorno = doc.GetElementsByTagName("CodigoVerificacao", "*");
                     Log.WriteLine("Nota efetivada - código verificação = " + codRetorno[0].InnerText);
                     XmlNodeList nroNfs = doc.GetElementsByTagName("Numero", "*");
 
